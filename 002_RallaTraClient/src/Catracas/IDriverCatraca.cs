@@ -1,0 +1,10 @@
+using RallaTra.Shared.Models;
+
+namespace RallaTra.Client.Catracas;
+
+public interface IDriverCatraca : IAsyncDisposable
+{
+    CatracaConfig Config { get; }
+    CatracaEstado Estado { get; }
+    Task<(bool ok, string? erro)> LiberarAsync(string sentido, CancellationToken ct);
+}

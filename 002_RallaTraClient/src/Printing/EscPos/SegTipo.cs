@@ -1,0 +1,3 @@
+namespace RallaTra.Client.Printing.EscPos;
+
+public enum SegTipo { Texto, EstiloOn, EstiloOff, Reset, QrCode, Barcode }

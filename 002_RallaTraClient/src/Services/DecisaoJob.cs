@@ -1,0 +1,3 @@
+namespace RallaTra.Client.Services;
+
+public enum DecisaoJob { Imprimir, AckSemImprimir, Ignorar, Interrompido }
