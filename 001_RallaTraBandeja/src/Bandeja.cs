@@ -56,7 +56,7 @@ internal sealed class Bandeja : ApplicationContext
 
     // Ícone do aplicativo, sobre o qual vai a bolinha de estado. ExtractAssociatedIcon devolve o
     // ícone embutido no .exe; SystemIcons.Application é o genérico, apenas como plano B.
-    private static readonly Icon Marca = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)
+    private static readonly Icon Marca = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath)
                                          ?? (Icon)SystemIcons.Application.Clone();
 
     // O instalador que publica atualizações troca o .exe na pasta; reiniciar o ícone faz
@@ -152,7 +152,7 @@ internal sealed class Bandeja : ApplicationContext
         // without drawing it again; only three colours are ever passed in.
         _icone.Icon = Icone(cor);
         // NotifyIcon.Text aceita só 63 caracteres.
-        _icone.Text = texto.Length > 63 ? texto[..63] : texto;
+        _icone.Text = texto.Length > 63 ? texto.Substring(0, 63) : texto;
 
         // O serviço anuncia uma versão mais nova que a minha? Se o .exe na pasta mudou desde que
         // abri (ver `ExeInstalado`), saio e abro o .exe novo.
@@ -293,7 +293,7 @@ internal sealed class Bandeja : ApplicationContext
         MessageBox.Show(texto, "RallaTra", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    private static string Pasta => Path.GetDirectoryName(Environment.ProcessPath!)!;
+    private static string Pasta => Path.GetDirectoryName(Application.ExecutablePath)!;
 
     private static void AbrirLogs()
     {

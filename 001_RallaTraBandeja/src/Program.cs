@@ -46,9 +46,10 @@ internal static class Program
             SetCurrentProcessExplicitAppUserModelID("RallaTra.Bandeja");
             // The value after "--porta" is the port, e.g. "--porta 9100" gives 9100. With no flag,
             // or the flag last, it is 18089. A non-numeric value throws here.
-            var porta = args.SkipWhile(a => a != "--porta").Skip(1).Select(int.Parse).FirstOrDefault(18089);
+            var porta = args.SkipWhile(a => a != "--porta").Skip(1).Select(int.Parse).DefaultIfEmpty(18089).First();
 
-            ApplicationConfiguration.Initialize();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             // UI-thread exceptions go to ThreadException and are logged instead of closing the
             // icon.
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -77,7 +78,7 @@ internal static class Program
     /// <summary>O ícone antigo — incluindo o Bandeja.old que fica depois de uma atualização.</summary>
     private static void FecharAnteriores()
     {
-        var eu = Environment.ProcessId;
+        var eu = System.Diagnostics.Process.GetCurrentProcess().Id;
         // mesma sessão (usuário) — não derruba o ícone de quem está sentado ao lado
         var minha = System.Diagnostics.Process.GetCurrentProcess().SessionId;
         foreach (var outro in System.Diagnostics.Process.GetProcessesByName("RallaTra.Bandeja")

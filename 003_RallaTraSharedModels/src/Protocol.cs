@@ -488,4 +488,151 @@ namespace RallaTra.Shared.Models
         [JsonPropertyName("attempts")]
         public int Attempts { get; set; }
     }
+
+    // ==========================================
+    // RESPOSTAS DO CLIENTE E AVISOS DO HUB
+    // ==========================================
+
+    public class AckMessage : BaseMessage
+    {
+        [JsonPropertyName("job_id")]
+        public string JobId { get; set; } = string.Empty;
+
+        [JsonPropertyName("terminal_id")]
+        public string TerminalId { get; set; } = string.Empty;
+
+        public AckMessage() => Type = MessageType.ACK;
+    }
+
+    public class NackMessage : BaseMessage
+    {
+        [JsonPropertyName("job_id")]
+        public string JobId { get; set; } = string.Empty;
+
+        [JsonPropertyName("terminal_id")]
+        public string TerminalId { get; set; } = string.Empty;
+
+        [JsonPropertyName("reason")]
+        public string Reason { get; set; } = string.Empty;
+
+        public NackMessage() => Type = MessageType.NACK;
+    }
+
+    public class HbAckMessage : BaseMessage
+    {
+        [JsonPropertyName("session_id")]
+        public string SessionId { get; set; } = string.Empty;
+
+        public HbAckMessage() => Type = MessageType.HB_ACK;
+    }
+
+    public class RegErrorMessage : BaseMessage
+    {
+        [JsonPropertyName("reason")]
+        public string Reason { get; set; } = string.Empty;
+
+        public RegErrorMessage() => Type = MessageType.REG_ERROR;
+    }
+
+    public class ErrorMessage : BaseMessage
+    {
+        [JsonPropertyName("code")]
+        public string? Code { get; set; }
+
+        [JsonPropertyName("detail")]
+        public string? Detail { get; set; }
+
+        public ErrorMessage() => Type = MessageType.ERROR;
+    }
+
+    public class AcessoConsultaMessage : BaseMessage
+    {
+        [JsonPropertyName("consulta_id")]
+        public string ConsultaId { get; set; } = string.Empty;
+
+        [JsonPropertyName("catraca_id")]
+        public long CatracaId { get; set; }
+
+        [JsonPropertyName("codigo")]
+        public string Codigo { get; set; } = string.Empty;
+
+        public AcessoConsultaMessage() => Type = MessageType.ACESSO_CONSULTA;
+    }
+
+    public class CatracaLiberadaMessage : BaseMessage
+    {
+        [JsonPropertyName("pedido_id")]
+        public string PedidoId { get; set; } = string.Empty;
+
+        [JsonPropertyName("ok")]
+        public bool Ok { get; set; }
+
+        [JsonPropertyName("erro")]
+        public string? Erro { get; set; }
+
+        public CatracaLiberadaMessage() => Type = MessageType.CATRACA_LIBERADA;
+    }
+
+    // ==========================================
+    // REGISTROS QUE VIAJAM DENTRO DAS MENSAGENS
+    // ==========================================
+
+    /// <summary>Impressora encontrada no computador (DEVICE_HELLO e estado da bandeja).</summary>
+    public class ImpressoraDescoberta
+    {
+        [JsonPropertyName("nome")]
+        public string Nome { get; set; } = string.Empty;
+
+        [JsonPropertyName("porta")]
+        public string Porta { get; set; } = string.Empty;
+    }
+
+    /// <summary>Impressora deste computador já vinculada a uma conta (DEVICE_OK).</summary>
+    public class ImpressoraVinculada
+    {
+        [JsonPropertyName("nome")]
+        public string Nome { get; set; } = string.Empty;
+
+        [JsonPropertyName("porta")]
+        public string Porta { get; set; } = string.Empty;
+    }
+
+    /// <summary>Item da lista de credenciais de acesso.</summary>
+    public class Credencial
+    {
+        [JsonPropertyName("codigo")]
+        public string Codigo { get; set; } = string.Empty;
+
+        [JsonPropertyName("nome")]
+        public string? Nome { get; set; }
+
+        [JsonPropertyName("usos")]
+        public int Usos { get; set; }
+
+        [JsonPropertyName("tipo")]
+        public string? Tipo { get; set; }
+
+        [JsonPropertyName("usado_em")]
+        public DateTimeOffset? UsadoEm { get; set; }
+
+        [JsonPropertyName("removido")]
+        public bool Removido { get; set; }
+
+        [JsonPropertyName("versao")]
+        public long Versao { get; set; }
+    }
+
+    public class CatracaEstado
+    {
+        [JsonPropertyName("id")]
+        public long Id { get; set; }
+
+        [JsonPropertyName("online")]
+        public bool Online { get; set; }
+
+        [JsonPropertyName("erro")]
+        public string? Erro { get; set; }
+    }
+
+    public enum JobLedgerStatus { Received, Printing, Printed, Acked, Failed, Interrupted }
 }

@@ -181,7 +181,7 @@ public sealed partial class ControlId : IDriverCatraca, IAsyncDisposable {
         _ => invertida ? "anticlockwise" : "clockwise",
     };
 
-    public async Task<(bool Ok, string? Erro)> LiberarAsync(string sentido, CancellationToken ct) {
+    public async Task<(bool ok, string? erro)> LiberarAsync(string sentido, CancellationToken ct) {
         var r = await ChamarAsync("execute_actions.fcgi", new { actions = new[] { new { action = "catra", parameters = "allow=" + Allow(sentido, Config.Invertida) } } }, ct);
         // A null reply means the call failed, and the message is the last recorded error when
         // there is one.

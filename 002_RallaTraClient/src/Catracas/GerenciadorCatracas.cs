@@ -104,7 +104,7 @@ public sealed class GerenciadorCatracas : IAsyncDisposable
     {
         switch (tipo)
         {
-            case MessageType.Catracas:
+            case MessageType.CATRACAS:
             {
                 var m = JsonHelper.Deserialize<CatracasMessage>(json);
                 if (m is null) break;
@@ -116,19 +116,19 @@ public sealed class GerenciadorCatracas : IAsyncDisposable
                 _ultimoEstado = ""; // e o próximo aviso de estado sai na hora
                 break;
             }
-            case MessageType.Credenciais:
+            case MessageType.CREDENCIAIS:
             {
                 var m = JsonHelper.Deserialize<CredenciaisMessage>(json);
                 if (m is not null) Lista.Aplicar(m);
                 break;
             }
-            case MessageType.AcessoDecisao:
+            case MessageType.ACESSO_DECISAO:
             {
                 var m = JsonHelper.Deserialize<AcessoDecisaoMessage>(json);
                 if (m is not null) Decisor.AoReceberDecisao(m);
                 break;
             }
-            case MessageType.AcessoEventoOk:
+            case MessageType.ACESSO_EVENTO_OK:
             {
                 var m = JsonHelper.Deserialize<AcessoEventoOkMessage>(json);
                 if (m is not null)
@@ -138,7 +138,7 @@ public sealed class GerenciadorCatracas : IAsyncDisposable
                 }
                 break;
             }
-            case MessageType.CatracaLiberar:
+            case MessageType.CATRACA_LIBERAR:
             {
                 var m = JsonHelper.Deserialize<CatracaLiberarMessage>(json);
                 if (m is null) break;

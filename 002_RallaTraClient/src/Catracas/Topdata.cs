@@ -57,7 +57,7 @@ public sealed class Topdata : IAsyncDisposable
     {
         // Only topdata controllers with an inner address of 1 or more are kept. AplicarConfig can
         // then use NumeroInner!.Value safely.
-        var lista = catracas.Where(k => k.Integracao == "topdata" && k.NumeroInner is >= 1).ToList();
+        var lista = catracas.Where(k => k.Fabricante == "topdata" && k.NumeroInner is >= 1).ToList();
         _fila.Enqueue(() => AplicarConfig(lista));
     }
 
@@ -316,7 +316,7 @@ public sealed class Topdata : IAsyncDisposable
         {
             Decisor.Resultado r;
             try { r = await _decisor.LeituraAsync(catraca, lido, true); }
-            catch (Exception e) { _logger.LogError(e, "Topdata Inner {N}: falha decidindo a leitura", c.Numero); r = new Decisor.Resultado(false, "Falha no sistema"); }
+            catch (Exception e) { _logger.LogError(e, "Topdata Inner {N}: falha decidindo a leitura", c.Numero); r = new Decisor.Resultado(false, "Falha no sistema", null); }
             _fila.Enqueue(() =>
             {
                 // The result is kept only if this inner is still waiting on this same read. A late
@@ -334,7 +334,7 @@ public sealed class Topdata : IAsyncDisposable
         {
             // 3s sao o teto de seguranca, nao a demora esperada.
             if (DateTime.Now < c.DecisaoAte) { Pingar(c); return; }
-            r = new Decisor.Resultado(false, "Tente de novo");
+            r = new Decisor.Resultado(false, "Tente de novo", null);
             // Clearing LeituraId also stops AguardaGiro from reporting a turn for a read that was
             // refused by timeout.
             c.LeituraId = null;  // a decisao de verdade, se chegar depois, e descartada

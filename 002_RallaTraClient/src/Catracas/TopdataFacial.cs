@@ -100,6 +100,6 @@ public sealed class TopdataFacial
         if (sn == null || !_leitores.TryGetValue(sn, out var k) || registros is not { Count: 1 } || registros[0] is not JsonObject r) return null;
         if (DateTime.TryParse((string?)r["time"], out var t) && DateTime.Now - t > Atual) return null;
         var id = (string?)r["qrcode"] ?? r["enrollid"]?.ToString();
-        return string.IsNullOrWhiteSpace(id) || id == "0" ? new Decisor.Resultado(false, "Nao identificado") : await _decisor.LeituraAsync(k.Id, id);
+        return string.IsNullOrWhiteSpace(id) || id == "0" ? new Decisor.Resultado(false, "Nao identificado", null) : await _decisor.LeituraAsync(k.Id, id, confirmaGiro: false);
     }
 }

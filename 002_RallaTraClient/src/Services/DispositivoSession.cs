@@ -162,22 +162,22 @@ public sealed class DispositivoSession : IAsyncDisposable
                     _ = _atualizador.AtualizarAsync(up, false, _cts?.Token ?? default);
                 break;
 
-            case MessageType.PRINT_JOB:
+            case MessageType.JOB:
                 if (JsonHelper.Deserialize<PrintJob>(json) is { } job)
                     await ReceberJobAsync(job);
                 break;
 
-            case MessageType.PING:
+            case MessageType.HEARTBEAT:
                 // Heartbeats are acknowledged with the machine name as the session id.
                 _ws.Send(new HbAckMessage { SessionId = Environment.MachineName });
                 break;
 
             // Catracas — tratadas pelo gerenciador local.
-            case MessageType.TURNSTILE_PING:
-            case MessageType.TURNSTILE_LIST:
-            case MessageType.TURNSTILE_ROTA:
-            case MessageType.CARD_CREDENTIALS:
-            case MessageType.WIEGAND_EVENT:
+            case MessageType.CATRACAS:
+            case MessageType.CREDENCIAIS:
+            case MessageType.ACESSO_DECISAO:
+            case MessageType.ACESSO_EVENTO_OK:
+            case MessageType.CATRACA_LIBERAR:
                 if (_catracas != null)
                     await _catracas.AoReceberAsync(JsonHelper.GetMessageType(json)!.Value, json);
                 break;

@@ -96,7 +96,7 @@ public class TerminalSession : IAsyncDisposable
 
         switch (tipo)
         {
-            case MessageType.Job:
+            case MessageType.JOB:
                 var job = JsonHelper.Deserialize<PrintJob>(json);
                 // Malformed JSON is logged and dropped without any reply to the server.
                 if (job is null)
@@ -118,24 +118,24 @@ public class TerminalSession : IAsyncDisposable
                 }
                 break;
 
-            case MessageType.HbRequest:
+            case MessageType.HEARTBEAT:
                 // The heartbeat ack carries the terminal id as its session id.
                 _ws.Send(new HbAckMessage { SessionId = _config.TerminalId });
                 break;
 
-            case MessageType.RegOk:
+            case MessageType.REG_OK:
                 var regOk = JsonHelper.Deserialize<RegOkMessage>(json);
                 _logger.LogInformation(
                     "REG_OK | Terminal={T} | {M}", _config.TerminalId, regOk?.Message);
                 break;
 
-            case MessageType.RegError:
+            case MessageType.REG_ERROR:
                 var regErr = JsonHelper.Deserialize<RegErrorMessage>(json);
                 _logger.LogError(
                     "REG_ERROR | Terminal={T} | {R}", _config.TerminalId, regErr?.Reason);
                 break;
 
-            case MessageType.Error:
+            case MessageType.ERROR:
                 var err = JsonHelper.Deserialize<ErrorMessage>(json);
                 _logger.LogError(
                     "ERROR do server | Terminal={T} | Code={C} | {D}",
