@@ -146,8 +146,9 @@ namespace RallaTra.Client.Printing.EscPos {
             var encoder = new EPSON();
             var chunks  = new List<byte[]>
             {
-                BuildCodePageCommand(encoder),
+                // ESC @ volta a tabela de caracteres à de fábrica: a página de código vem depois.
                 encoder.Initialize(),
+                BuildCodePageCommand(encoder),
                 encoder.LeftAlign()
             };
 
@@ -200,10 +201,11 @@ namespace RallaTra.Client.Printing.EscPos {
                                 : encoder.FullCutAfterFeed(_config.Config.LinhasEntreCupons));
                         continue;
 
-                    // Initialize clears printer state including alignment, so LeftAlign is re-sent
-                    // and the tracked alignment is reset to stay in step.
+                    // Initialize clears printer state including the code page and alignment, so both
+                    // are re-sent and the tracked alignment is reset to stay in step.
                     case LinhaTipo.Reset:
                         chunks.Add(encoder.Initialize());
+                        chunks.Add(BuildCodePageCommand(encoder));
                         chunks.Add(encoder.LeftAlign());
                         alinEmissao = LinhaTipo.AlignLeft;
                         continue;
