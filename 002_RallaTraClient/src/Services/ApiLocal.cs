@@ -88,7 +88,7 @@ public sealed class ApiLocal
                 // A missing "porta" query value is passed on as an empty string, not null.
                 var resultado = await _sessao.ImprimirTesteAsync(req.QueryString["porta"] ?? "", ct);
                 await Responder(ctx.Response, resultado.Success ? 200 : 422,
-                    new { success = resultado.Success, erro = resultado.ErrorMessage });
+                    new { ok = resultado.Success, erro = resultado.ErrorMessage });
                 return;
             }
 
