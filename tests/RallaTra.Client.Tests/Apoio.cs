@@ -73,9 +73,18 @@ public sealed class ServidorWs : IAsyncDisposable
         catch (WebSocketException) { }
     }
 
+    private readonly SemaphoreSlim _envio = new(1, 1);
+
     public async Task EnviarAsync(BaseMessage mensagem)
-        => await _atual!.SendAsync(Encoding.UTF8.GetBytes(JsonHelper.SerializePolymorphic(mensagem)),
-            WebSocketMessageType.Text, true, CancellationToken.None);
+    {
+        await _envio.WaitAsync();
+        try
+        {
+            await _atual!.SendAsync(Encoding.UTF8.GetBytes(JsonHelper.SerializePolymorphic(mensagem)),
+                WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        finally { _envio.Release(); }
+    }
 
     /// <summary>Espera a n-ésima mensagem (a partir de 1) do tipo pedido.</summary>
     public async Task<T> EsperarAsync<T>(MessageType tipo, int n = 1, int ms = 10000) where T : BaseMessage
