@@ -127,3 +127,13 @@ public static class Log
     public static WebSocketConnection Conexao(string url, string id = "teste")
         => new(url, id, 1, 1, NullLogger<WebSocketConnection>.Instance);
 }
+
+public static class Esperar
+{
+    /// <summary>Espera a condição valer, no máximo <paramref name="ms"/> milissegundos.</summary>
+    public static async Task Ate(Func<bool> condicao, int ms = 15000)
+    {
+        for (var i = 0; i < ms / 25 && !condicao(); i++) await Task.Delay(25);
+        Assert.True(condicao());
+    }
+}

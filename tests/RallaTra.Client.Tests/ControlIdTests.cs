@@ -49,12 +49,6 @@ public sealed class CatracaDeTeste : IDisposable
 
 public class ControlIdTests
 {
-    private static async Task Ate(Func<bool> condicao, int ms = 10000)
-    {
-        for (var i = 0; i < ms / 25 && !condicao(); i++) await Task.Delay(25);
-        Assert.True(condicao());
-    }
-
     private static CatracasMessage Catracas(CatracaDeTeste c, bool contingencia = false, string senha = "senha") => new()
     {
         Catracas = [new CatracaConfig { Id = 1, Nome = "Portaria", Fabricante = "controlid", Endereco = "127.0.0.1", Porta = c.Porta,
@@ -83,14 +77,14 @@ public class ControlIdTests
         await using var d = await ConectadoAsync();
         await d.Hub.EnviarAsync(Catracas(catraca));
 
-        await Ate(() => catraca.Recebeu("set_configuration.fcgi", "\"server_path\":\"controlid/tk/api/notifications\""));
+        await Esperar.Ate(() => catraca.Recebeu("set_configuration.fcgi", "\"server_path\":\"controlid/tk/api/notifications\""));
         Assert.True(catraca.Recebeu("create_objects.fcgi", $"\"hostname\":\"http://127.0.0.1:{d.Settings.Dispositivo.PortaCatracas}/controlid/tk\""));
-        await Ate(() => catraca.Recebeu("destroy_objects.fcgi", "dravonix"));
-        await Ate(() => d.Hub.Recebidas.Any(j => j.Contains("CATRACAS_ESTADO") && j.Contains("\"online\":true")));
+        await Esperar.Ate(() => catraca.Recebeu("destroy_objects.fcgi", "dravonix"));
+        await Esperar.Ate(() => d.Hub.Recebidas.Any(j => j.Contains("CATRACAS_ESTADO") && j.Contains("\"online\":true")));
         Assert.True((await d.EstadoAsync()).GetProperty("catracas")[0].GetProperty("online").GetBoolean());
 
         await d.Hub.EnviarAsync(Catracas(catraca, senha: "errada"));
-        await Ate(() => d.Sessao.Estado.Catracas.FirstOrDefault()?.Erro == "Usuário ou senha da catraca recusados.");
+        await Esperar.Ate(() => d.Sessao.Estado.Catracas.FirstOrDefault()?.Erro == "Usuário ou senha da catraca recusados.");
     }
 
     [Fact]
@@ -106,7 +100,7 @@ public class ControlIdTests
         };
         await d.Hub.EnviarAsync(new CredenciaisMessage { CargaCheia = true, ContaId = 1, Versao = 1, Itens = [new() { Codigo = "ANA", Nome = "Ana", Usos = 1 }] });
         await d.Hub.EnviarAsync(Catracas(catraca));
-        await Ate(() => catraca.Recebeu("set_configuration.fcgi"));
+        await Esperar.Ate(() => catraca.Recebeu("set_configuration.fcgi"));
 
         var local = await LerAsync(d, "new_qrcode.fcgi", new { qrcode_value = "ANA", portal_id = 2 });
         Assert.Equal((7, "Ana", 2), (local.GetProperty("event").GetInt32(), local.GetProperty("user_name").GetString(), local.GetProperty("portal_id").GetInt32()));
@@ -118,7 +112,7 @@ public class ControlIdTests
         Assert.Equal(7, online.GetProperty("event").GetInt32());
         Assert.Equal("789", (await d.Hub.EsperarAsync<AcessoConsultaMessage>(MessageType.ACESSO_CONSULTA)).Codigo);
 
-        await Ate(() => d.Hub.Recebidas.Any(j => j.Contains("\"girou\":true") && j.Contains("ANA")));
+        await Esperar.Ate(() => d.Hub.Recebidas.Any(j => j.Contains("\"girou\":true") && j.Contains("ANA")));
         for (var i = 0; i < 200 && d.Catracas.Fila.Pendentes > 0; i++) await Task.Delay(25);
         Assert.True(d.Catracas.Fila.Pendentes == 0, $"{d.Catracas.Fila.Pendentes} | " + string.Join("\n", d.Hub.Recebidas));
     }
@@ -132,7 +126,7 @@ public class ControlIdTests
             Itens = [new() { Codigo = "ANA", Nome = "Ana", Usos = 1 }, new() { Codigo = "USADO", Usos = 0 }] });
         await d.Hub.EnviarAsync(Catracas(catraca, contingencia: true));
 
-        await Ate(() => catraca.Recebeu("create_objects.fcgi", "\"qrcodes\""));
+        await Esperar.Ate(() => catraca.Recebeu("create_objects.fcgi", "\"qrcodes\""));
         Assert.True(catraca.Recebeu("create_objects.fcgi", "{\"objects\":\"users\",\"values\":[{\"id\":1000000000,\"name\":\"Ana\",\"registration\":\"dravonix\"}]}"));
         Assert.True(catraca.Recebeu("create_objects.fcgi", "\"values\":[{\"value\":\"ANA\",\"user_id\":1000000000}]"));
         Assert.True(catraca.Recebeu("set_configuration.fcgi", "\"offline\":\"1\""));
@@ -144,7 +138,7 @@ public class ControlIdTests
         using var catraca = new CatracaDeTeste();
         await using var d = await ConectadoAsync();
         await d.Hub.EnviarAsync(Catracas(catraca));
-        await Ate(() => catraca.Recebeu("set_configuration.fcgi"));
+        await Esperar.Ate(() => catraca.Recebeu("set_configuration.fcgi"));
 
         await d.Hub.EnviarAsync(new CatracaLiberarMessage { PedidoId = "p1", CatracaId = 1, Sentido = "entrada" });
         await d.Hub.EnviarAsync(new CatracaLiberarMessage { PedidoId = "p2", CatracaId = 9 });
@@ -155,7 +149,7 @@ public class ControlIdTests
         Assert.True(catraca.Recebeu("execute_actions.fcgi", "allow=clockwise"));
 
         await d.Hub.EnviarAsync(new CatracasMessage());
-        await Ate(() => d.Sessao.Estado.Catracas.Count == 0);
+        await Esperar.Ate(() => d.Sessao.Estado.Catracas.Count == 0);
         await Assert.ThrowsAnyAsync<Exception>(() => LerAsync(d, "new_card.fcgi", new { card_value = "1" }));
     }
 }

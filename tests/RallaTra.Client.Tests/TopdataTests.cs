@@ -9,12 +9,6 @@ namespace RallaTra.Client.Tests;
 
 public class TopdataTests
 {
-    private static async Task Ate(Func<bool> condicao, int ms = 15000)
-    {
-        for (var i = 0; i < ms / 25 && !condicao(); i++) await Task.Delay(25);
-        Assert.True(condicao());
-    }
-
     private static void ResponderConsultas(Dispositivo d) => d.Hub.Responder = json => JsonHelper.GetMessageType(json) == MessageType.ACESSO_CONSULTA
         ? new AcessoDecisaoMessage { ConsultaId = JsonHelper.Deserialize<AcessoConsultaMessage>(json)!.ConsultaId, Concedido = true }
         : null;
@@ -27,7 +21,7 @@ public class TopdataTests
         ResponderConsultas(d);
         await d.Hub.EnviarAsync(new CredenciaisMessage { CargaCheia = true, Versao = 1, Itens = [new() { Codigo = "FACE", Nome = "Bia", Usos = 1 }] });
         await d.Hub.EnviarAsync(new CatracasMessage { Catracas = [new() { Id = 3, Nome = "Facial", Fabricante = "topdata_facial", Endereco = "SN1" }] });
-        await Ate(() => d.Sessao.Estado.Catracas.Count == 1);
+        await Esperar.Ate(() => d.Sessao.Estado.Catracas.Count == 1);
 
         using var leitor = new ClientWebSocket();
         await leitor.ConnectAsync(new Uri($"ws://127.0.0.1:{d.Settings.Dispositivo.PortaTopdataFacial}/pub/chat"), CancellationToken.None);
@@ -46,7 +40,7 @@ public class TopdataTests
 
         Assert.True((bool)(await TrocarAsync(new JsonObject { ["cmd"] = "reg", ["sn"] = "SN1" }))["result"]!);
         Assert.Equal(1, (int)(await TrocarAsync(null))["server_verify"]!);
-        await Ate(() => d.Sessao.Estado.Catracas.Single().Online);
+        await Esperar.Ate(() => d.Sessao.Estado.Catracas.Single().Online);
 
         var local = await TrocarAsync(Registro("FACE"));
         Assert.Equal((true, "Bem-vindo"), ((bool)local["access"]!, (string?)local["message"]));
@@ -55,7 +49,7 @@ public class TopdataTests
         Assert.False((await TrocarAsync(Registro("FACE", 60))).ContainsKey("access"));
 
         await leitor.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-        await Ate(() => !d.Sessao.Estado.Catracas.Single().Online);
+        await Esperar.Ate(() => !d.Sessao.Estado.Catracas.Single().Online);
     }
 
     [Fact]
@@ -76,27 +70,27 @@ public class TopdataTests
 
         if (!temBiblioteca)
         {
-            await Ate(() => d.Sessao.Estado.Catracas.SingleOrDefault()?.Erro?.StartsWith("EasyInner.dll não encontrada") == true);
+            await Esperar.Ate(() => d.Sessao.Estado.Catracas.SingleOrDefault()?.Erro?.StartsWith("EasyInner.dll não encontrada") == true);
             return;
         }
 
-        await Ate(() => d.Sessao.Estado.Catracas.SingleOrDefault()?.Online == true);
-        await Ate(() => Saida().Contains("inner 1 lista de acesso (1): QR1"));
+        await Esperar.Ate(() => d.Sessao.Estado.Catracas.SingleOrDefault()?.Online == true);
+        await Esperar.Ate(() => Saida().Contains("inner 1 lista de acesso (1): QR1"));
         await d.Hub.EnviarAsync(new CatracaLiberarMessage { PedidoId = "painel", CatracaId = 2, Sentido = "saida" });
         Assert.True((await d.Hub.EsperarAsync<CatracaLiberadaMessage>(MessageType.CATRACA_LIBERADA)).Ok);
         Assert.Contains("inner 1 libera entrada", Saida());
         Comando("1 fim");
 
         Comando("1 QR1");
-        await Ate(() => Saida().Contains("inner 1 libera saida"));
+        await Esperar.Ate(() => Saida().Contains("inner 1 libera saida"));
         Assert.Contains("inner 1 mensagem: Bem-vindo       Ana", Saida());
         await d.Hub.EnviarAsync(new CatracaLiberarMessage { PedidoId = "ocupada", CatracaId = 2 });
         Assert.False((await d.Hub.EsperarAsync<CatracaLiberadaMessage>(MessageType.CATRACA_LIBERADA, n: 2)).Ok);
         Comando("1 giro");
-        await Ate(() => d.Hub.Recebidas.Any(j => j.Contains("ACESSO_EVENTO") && j.Contains("\"codigo\":\"QR1\"") && j.Contains("\"girou\":true")));
+        await Esperar.Ate(() => d.Hub.Recebidas.Any(j => j.Contains("ACESSO_EVENTO") && j.Contains("\"codigo\":\"QR1\"") && j.Contains("\"girou\":true")));
 
         Comando("1 QR1");
-        await Ate(() => Saida().Contains("inner 1 bip longo"));
+        await Esperar.Ate(() => Saida().Contains("inner 1 bip longo"));
         Assert.Contains("inner 1 mensagem: Ja utilizado", Saida());
     }
 
