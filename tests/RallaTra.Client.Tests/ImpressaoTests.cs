@@ -159,3 +159,50 @@ public class VirtualPrinterDriverTests
         Assert.Equal("%PDF", File.ReadAllText(arquivos.Single(f => f.EndsWith(".pdf"))));
     }
 }
+
+public class PaginaTesteTests
+{
+    [Fact]
+    public async Task Teste_numa_porta_que_nao_e_do_spooler_sai_como_cupom_com_as_linhas()
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        using var pasta = new PastaTemp();
+        File.WriteAllBytes(pasta["p.bin"], []);
+        using var driver = new EscPosNetDriver(new ImpressoraConfig { Nome = "P", Config = { Porta = "FILE:" + pasta["p.bin"] } }, NullLogger<EscPosNetDriver>.Instance);
+
+        Assert.True((await driver.PrintAsync("Conta: Loja\nImpressora: P", PrintMode.Teste, "t")).Success);
+
+        var bytes = File.ReadAllBytes(pasta["p.bin"]);
+        Assert.Equal(new byte[] { 0x1B, (byte)'@', 0x1B, (byte)'t', 2 }, bytes[..5]);
+        var texto = Encoding.GetEncoding(850).GetString(bytes);
+        Assert.Contains("RallaTra - Página de teste\n", texto);
+        Assert.Contains("\nConta: Loja\nImpressora: P\n", texto);
+        Assert.Equal(new byte[] { 0x1D, (byte)'V', 65, 4 }, bytes[^4..]);
+    }
+
+    [Theory]
+    [InlineData(null, new[] { 210.0, 297.0, 215.9, 279.4 }, PaginaTeste.Tipo.Folha)]
+    [InlineData(null, new[] { 210.0, 297.0, 80.0, 3276.0 }, PaginaTeste.Tipo.Cupom)]
+    [InlineData("Generic / Text Only", new[] { 215.9, 279.4 }, PaginaTeste.Tipo.Cupom)]
+    [InlineData(null, new double[0], PaginaTeste.Tipo.Cupom)]
+    public void TipoPara_da_folha_so_quando_todos_os_papeis_sao_folhas(string? driver, double[] medidas, PaginaTeste.Tipo tipo)
+    {
+        var tamanhos = medidas.Chunk(2).Select(m => (m[0], m[1])).ToList();
+        Assert.Equal(tipo, PaginaTeste.TipoPara("Impressora", driver, tamanhos));
+    }
+
+    [Fact]
+    public void Folha_e_um_pdf_com_o_indice_apontando_para_cada_objeto()
+    {
+        var pdf = PaginaTeste.Montar(PaginaTeste.Tipo.Folha, ["Conta: (Loja)", "Caminho: C:\\x"]);
+        var texto = Encoding.Latin1.GetString(pdf);
+
+        Assert.StartsWith("%PDF-1.4\n", texto);
+        Assert.EndsWith("%%EOF\n", texto);
+        Assert.Contains(@"(Conta: \(Loja\)) '", texto);
+        Assert.Contains(@"(Caminho: C:\\x) '", texto);
+        var xref = int.Parse(texto.Split("startxref\n")[1].Split('\n')[0]);
+        var entradas = texto[xref..].Split('\n').Skip(3).Take(5).Select(l => int.Parse(l[..10])).ToList();
+        Assert.Equal(Enumerable.Range(1, 5).Select(n => $"{n} 0 obj"), entradas.Select((o, i) => texto.Substring(o, $"{i + 1} 0 obj".Length)));
+    }
+}
