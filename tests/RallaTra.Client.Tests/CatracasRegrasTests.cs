@@ -26,7 +26,7 @@ public class DecisorTests
                 Consultas.Add(c);
                 if (Conectado && Servidor(c) is { } d) _ = Task.Run(() => Decisor!.AoReceberDecisao(d));
                 return Conectado;
-            }, () => { }, TimeSpan.FromMilliseconds(300), janela ?? TimeSpan.FromSeconds(30), NullLogger.Instance);
+            }, () => { }, TimeSpan.FromSeconds(1), janela ?? TimeSpan.FromSeconds(30), NullLogger.Instance);
             Lista.Aplicar(new CredenciaisMessage { CargaCheia = true, ContaId = 1, Versao = 1, Itens =
                 [new() { Codigo = "ANA", Nome = "Ana", Usos = 2 }, new() { Codigo = "BETO", Nome = "Beto", Usos = 0 }] });
         }

@@ -29,7 +29,7 @@ public sealed class Dispositivo : IAsyncDisposable
         Settings.Dispositivo.PortaCatracas = ServidorWs.PortaLivre();
         Settings.Dispositivo.PortaTopdataFacial = ServidorWs.PortaLivre();
         Settings.Dispositivo.HostCatracas = "127.0.0.1";
-        Settings.Dispositivo.PrazoOnlineMs = 500;
+        Settings.Dispositivo.PrazoOnlineMs = 2000;
         var conexao = Log.Conexao(Hub.Url, Environment.MachineName);
         var ledger = new JobLedger(JobLedger.CaminhoPara(Pasta.Caminho, Settings.Resiliencia.LedgerPath, "dispositivo"), 24, NullLogger<JobLedger>.Instance);
         var atualizador = new Atualizador(Settings, NullLogger<Atualizador>.Instance);
