@@ -51,13 +51,13 @@ public enum BarcodeType
 }
 
 /// <summary>Conjunto de caracteres inicial do CODE128.</summary>
-public enum BarcodeCode { CODE_A = 'A', CODE_B = 'B', CODE_C = 'C' }
+public enum BarcodeCode { CODE_B = 'B' }
 
 /// <summary>Largura do módulo do código de barras (GS w n).</summary>
 public enum BarWidth { Default = 3 }
 
 /// <summary>Posição do texto legível (GS H n).</summary>
-public enum BarLabelPrintPosition { None = 0, Above = 1, Below = 2, Both = 3 }
+public enum BarLabelPrintPosition { Below = 2 }
 
 /// <summary>Emissor de comandos ESC/POS da Epson. O texto sai na página de código selecionada por último.</summary>
 public class EPSON
@@ -109,8 +109,8 @@ public class EPSON
 
     public byte[] SetBarLabelPosition(BarLabelPrintPosition posicao) => [Gs, (byte)'H', (byte)posicao];
 
-    /// <summary>GS k m n dados; o CODE128 leva antes o seletor do conjunto ({A, {B ou {C).</summary>
-    public byte[] PrintBarcode(BarcodeType tipo, string dados, BarcodeCode conjunto = BarcodeCode.CODE_B)
+    /// <summary>GS k m n dados; o CODE128 leva antes o seletor do conjunto ({B).</summary>
+    public byte[] PrintBarcode(BarcodeType tipo, string dados, BarcodeCode conjunto)
     {
         var corpo = Encoding.ASCII.GetBytes(tipo == BarcodeType.CODE128 ? "{" + (char)conjunto + dados : dados);
         if (corpo.Length > 255)

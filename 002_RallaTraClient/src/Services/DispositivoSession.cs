@@ -159,8 +159,7 @@ public sealed class DispositivoSession : IAsyncDisposable
             case MessageType.CLIENT_UPDATE:
                 if (_atualizador == null) break;
                 if (JsonHelper.Deserialize<ClientUpdateMessage>(json) is { } up)
-                    _ = _atualizador.AtualizarAsync(up, false, _cts?.Token ?? default)
-                        .ContinueWith(t => _logger.LogInformation("CLIENT_UPDATE {V}: {M}", up.Versao, t.Result), TaskContinuationOptions.OnlyOnRanToCompletion);
+                    _ = _atualizador.AtualizarAsync(up, false, _cts?.Token ?? default);
                 break;
 
             case MessageType.JOB:
