@@ -76,7 +76,14 @@ public sealed class TelaDeTeste : IDisposable
     private readonly SynchronizationContext _tela = Tela.Value;
     private readonly Bandeja _bandeja;
 
-    public TelaDeTeste(int porta) => _bandeja = NaTela(() => new Bandeja(porta));
+    /// <summary>Balões mostrados até agora, contados pelo evento do ícone.</summary>
+    public int BaloesMostrados { get; private set; }
+
+    public TelaDeTeste(int porta)
+    {
+        _bandeja = NaTela(() => new Bandeja(porta));
+        _tela.Send(_ => Icone.BalloonTipShown += (_, _) => BaloesMostrados++, null);
+    }
 
     private T NaTela<T>(Func<T> f)
     {
@@ -162,14 +169,15 @@ public class BandejaTests
         Assert.Equal(("RallaTra — sem conexão com o servidor", Color.Firebrick.ToArgb()), await Com("{\"conectado\":false,\"pendente\":true}"));
         Assert.Equal(("RallaTra — código K7X2", Color.DarkOrange.ToArgb()), await Com("{\"conectado\":true,\"pendente\":true,\"codigo_vinculo\":\"K7X2\"}"));
         Assert.Contains("Copiar código (K7X2)", tela.Menu());
+        await Com("{\"conectado\":true,\"pendente\":true,\"codigo_vinculo\":\"K7X2\"}");
         Assert.Equal(["Informe o código K7X2 ao administrador do RallaTra."], tela.Baloes());
+        Assert.Equal(1, tela.BaloesMostrados);
         Assert.Equal(("RallaTra — Loja · 1/2 catraca(s)", Color.DarkOrange.ToArgb()),
             await Com("{\"conectado\":true,\"conta\":\"Loja\",\"catracas\":[{\"nome\":\"A\",\"online\":true},{\"nome\":\"B\",\"online\":false}]}"));
         Assert.Equal(("RallaTra — Loja · 1/1 catraca(s)", Color.SeaGreen.ToArgb()),
             await Com("{\"conectado\":true,\"conta\":\"Loja\",\"catracas\":[{\"nome\":\"A\",\"online\":true}]}"));
         Assert.Equal(("RallaTra — Loja · 2 impressora(s)", Color.SeaGreen.ToArgb()), await Com("{\"conectado\":true,\"conta\":\"Loja\"," + Impressoras + "}"));
         Assert.Contains("Imprimir página de teste", tela.Menu());
-        Assert.Single(tela.Baloes(), b => b.Contains("K7X2"));
     }
 
     [Fact]

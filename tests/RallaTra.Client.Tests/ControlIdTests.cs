@@ -150,6 +150,7 @@ public class ControlIdTests
 
         await d.Hub.EnviarAsync(new CatracasMessage());
         await Esperar.Ate(() => d.Sessao.Estado.Catracas.Count == 0);
-        await Assert.ThrowsAnyAsync<Exception>(() => LerAsync(d, "new_card.fcgi", new { card_value = "1" }));
+        var recusa = await Assert.ThrowsAsync<HttpRequestException>(() => LerAsync(d, "new_card.fcgi", new { card_value = "1" }));
+        Assert.Equal(HttpRequestError.ConnectionError, recusa.HttpRequestError);
     }
 }

@@ -98,11 +98,13 @@ public class DispositivoTests
         await d.Hub.EnviarAsync(new PrintJob { JobId = "fora", Porta = "RAW:Outra", DataBase64 = "eA==" });
         Assert.Equal("Impressora 'RAW:Outra' não está instalada neste computador.", (await d.Hub.EsperarAsync<NackMessage>(MessageType.NACK)).Reason);
 
-        // A porta RAW: é o spooler do Windows: aqui o driver da porta responde que não há spooler.
+        // A porta RAW: é o spooler do Windows: fora dele o driver da porta responde que não há spooler.
         await d.Hub.EnviarAsync(new PrintJob { JobId = "dentro", Porta = "raw:térmica", DataBase64 = "eA==" });
         var nack = await d.Hub.EsperarAsync<NackMessage>(MessageType.NACK, n: 2);
         Assert.Equal("dentro", nack.JobId);
-        Assert.StartsWith(OperatingSystem.IsWindows() ? "" : "RAW: usa o spooler do Windows", nack.Reason);
+        Assert.DoesNotContain("não está instalada", nack.Reason);
+        if (!OperatingSystem.IsWindows())
+            Assert.StartsWith("RAW: usa o spooler do Windows", nack.Reason);
     }
 
     [Fact]

@@ -56,7 +56,6 @@ public class TopdataTests
     public async Task Inner_pela_EasyInner_libera_no_sentido_fisico_informa_o_giro_e_nega()
     {
         var pasta = AppContext.BaseDirectory;
-        var temBiblioteca = File.Exists(Path.Combine(pasta, "EasyInner.dll"));
         File.WriteAllText(Path.Combine(pasta, "easyinner.in"), "conectar 1\n");
         File.WriteAllText(Path.Combine(pasta, "easyinner.out"), "");
         string Saida() => File.ReadAllText(Path.Combine(pasta, "easyinner.out"));
@@ -67,12 +66,6 @@ public class TopdataTests
         d.Settings.Dispositivo.PortaTopdata = 3570;
         await d.Hub.EnviarAsync(new CredenciaisMessage { CargaCheia = true, Versao = 1, Itens = [new() { Codigo = "QR1", Nome = "Ana", Usos = 1 }] });
         await d.Hub.EnviarAsync(new CatracasMessage { Catracas = [new() { Id = 2, Nome = "Inner", Fabricante = "topdata", NumeroInner = 1, Sentido = "entrada", Invertida = true, Contingencia = true }] });
-
-        if (!temBiblioteca)
-        {
-            await Esperar.Ate(() => d.Sessao.Estado.Catracas.SingleOrDefault()?.Erro?.StartsWith("EasyInner.dll não encontrada") == true);
-            return;
-        }
 
         await Esperar.Ate(() => d.Sessao.Estado.Catracas.SingleOrDefault()?.Online == true);
         await Esperar.Ate(() => Saida().Contains("inner 1 lista de acesso (1): QR1"));
