@@ -105,8 +105,7 @@ public class DecisorTests
     }
 
     [Theory]
-    [InlineData("Atenção: não\tpassa", "Atencao: naopassa")]
-    [InlineData("  ✓ ok  ", "ok")]
+    [InlineData("  Atenção: não\tpassa ✓  ", "Atencao: naopassa")]
     [InlineData("0123456789012345678901234567890123456789", "01234567890123456789012345678901")]
     public void Display_tira_acentos_e_nao_ascii_e_corta_em_32(string texto, string visor)
         => Assert.Equal(visor, Decisor.Display(texto));

@@ -13,12 +13,11 @@ public class ChaveDestinoTests
     }
 
     [Theory]
-    [InlineData(null, "caixa", "tenant inválido: não pode ser vazio.")]
+    [InlineData(null, "::", "tenant inválido: não pode ser vazio.")]
     [InlineData("loja", "   ", "nome inválido: não pode ser vazio.")]
     [InlineData("lo::ja", "caixa", "tenant inválido: '::'")]
     [InlineData("loja", "#c1", "nome inválido: '#' no início")]
     [InlineData("loja", "cai\txa", "nome inválido: caracteres de controle")]
-    [InlineData("", "::", "tenant inválido")]
     public void TryCriar_recusa_com_o_motivo(string? tenant, string? nome, string inicio)
     {
         Assert.False(ChaveDestino.TryCriar(tenant, nome, out var chave, out var motivo));

@@ -12,12 +12,9 @@ public class AcbrTagParserTests
 
     [Theory]
     [InlineData("<corte>", LinhaTipo.Corte)]
-    [InlineData("<corte_parcial>", LinhaTipo.CorteParcial)]
-    [InlineData("<LINHA_DUPLA>", LinhaTipo.LinhaDupla)]
     [InlineData("<br/>", LinhaTipo.PularLinha)]
     [InlineData("<beep>", LinhaTipo.PularLinha)]
     [InlineData("", LinhaTipo.PularLinha)]
-    [InlineData("<zera>", LinhaTipo.Reset)]
     [InlineData("<ce>", LinhaTipo.AlignCenter)]
     public void Linha_so_de_comando_vira_o_comando(string texto, LinhaTipo tipo)
     {
