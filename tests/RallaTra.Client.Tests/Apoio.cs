@@ -131,9 +131,11 @@ public static class Log
 public static class Esperar
 {
     /// <summary>Espera a condição valer, no máximo <paramref name="ms"/> milissegundos.</summary>
-    public static async Task Ate(Func<bool> condicao, int ms = 15000)
+    public static Task Ate(Func<bool> condicao, int ms = 15000) => Ate(() => Task.FromResult(condicao()), ms);
+
+    public static async Task Ate(Func<Task<bool>> condicao, int ms = 15000)
     {
-        for (var i = 0; i < ms / 25 && !condicao(); i++) await Task.Delay(25);
-        Assert.True(condicao());
+        for (var i = 0; i < ms / 25 && !await condicao(); i++) await Task.Delay(25);
+        Assert.True(await condicao());
     }
 }

@@ -113,8 +113,7 @@ public class ControlIdTests
         Assert.Equal("789", (await d.Hub.EsperarAsync<AcessoConsultaMessage>(MessageType.ACESSO_CONSULTA)).Codigo);
 
         await Esperar.Ate(() => d.Hub.Recebidas.Any(j => j.Contains("\"girou\":true") && j.Contains("ANA")));
-        for (var i = 0; i < 200 && d.Catracas.Fila.Pendentes > 0; i++) await Task.Delay(25);
-        Assert.True(d.Catracas.Fila.Pendentes == 0, $"{d.Catracas.Fila.Pendentes} | " + string.Join("\n", d.Hub.Recebidas));
+        await Esperar.Ate(() => d.Catracas.Fila.Pendentes == 0, 5000);
     }
 
     [Fact]

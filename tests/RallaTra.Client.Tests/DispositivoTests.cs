@@ -56,12 +56,6 @@ public sealed class Dispositivo : IAsyncDisposable
 
 public class DispositivoTests
 {
-    private static async Task Ate(Func<Task<bool>> condicao)
-    {
-        for (var i = 0; i < 200 && !await condicao(); i++) await Task.Delay(25);
-        Assert.True(await condicao());
-    }
-
     [Fact]
     public async Task Hello_leva_o_segredo_e_as_impressoras_e_o_estado_segue_DEVICE_OK_e_ERROR()
     {
@@ -72,13 +66,13 @@ public class DispositivoTests
         Assert.Equal("RAW:Térmica", hello.Impressoras.Single().Porta);
 
         await d.Hub.EnviarAsync(new DeviceOkMessage { Pendente = true, CodigoVinculo = "ABC123" });
-        await Ate(async () => (await d.EstadoAsync()).GetProperty("codigo_vinculo").GetString() == "ABC123");
+        await Esperar.Ate(async () => (await d.EstadoAsync()).GetProperty("codigo_vinculo").GetString() == "ABC123", 5000);
 
         await d.Hub.EnviarAsync(new ErrorMessage { Code = "X", Detail = "conta suspensa" });
-        await Ate(async () => (await d.EstadoAsync()).GetProperty("erro").GetString() == "conta suspensa");
+        await Esperar.Ate(async () => (await d.EstadoAsync()).GetProperty("erro").GetString() == "conta suspensa", 5000);
 
         await d.Hub.EnviarAsync(new DeviceOkMessage { Conta = "Loja", Computador = "PC1", Impressoras = [new() { Nome = "Térmica", Porta = "RAW:Térmica" }] });
-        await Ate(async () => (await d.EstadoAsync()).GetProperty("conta").GetString() == "Loja");
+        await Esperar.Ate(async () => (await d.EstadoAsync()).GetProperty("conta").GetString() == "Loja", 5000);
         var estado = await d.EstadoAsync();
         Assert.Equal(JsonValueKind.Null, estado.GetProperty("erro").ValueKind);
         Assert.False(estado.GetProperty("pendente").GetBoolean());

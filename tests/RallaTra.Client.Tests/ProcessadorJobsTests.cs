@@ -28,7 +28,7 @@ public class ProcessadorJobsTests
         var hub = new ServidorWs();
         var ws = Log.Conexao(hub.Url);
         await ws.StartAsync(CancellationToken.None);
-        while (!ws.IsConnected) await Task.Delay(10);
+        await Esperar.Ate(() => ws.IsConnected);
         var ledger = new JobLedger(pasta["l.json"], 24, NullLogger<JobLedger>.Instance);
         var resiliencia = new ResilienciaSettings { LocalRetryAttempts = tentativas, LocalRetryDelayMs = 1 };
         return (new ProcessadorJobs(ledger, resiliencia, ws, "t", NullLogger.Instance), hub, pasta);
