@@ -1,6 +1,9 @@
+using System.Diagnostics;
 using System.Text;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using RallaTra.Client.Config;
+using RallaTra.Client.Infrastructure;
 using RallaTra.Client.Printing;
 using RallaTra.Client.Services;
 using RallaTra.Shared.Infrastructure;
@@ -35,7 +38,7 @@ public class TerminalSessionTests
         => JsonHelper.SalvarArquivo(JobLedger.CaminhoPara(pasta.Caminho, new ResilienciaSettings().LedgerPath, "loja::caixa"), entradas.ToList());
 
     [Fact]
-    public async Task Registra_a_cada_conexao_e_responde_o_heartbeat()
+    public async Task Registra_a_cada_conexao_responde_o_heartbeat_e_reconecta_depois_da_espera_base()
     {
         using var pasta = new PastaTemp();
         await using var hub = new ServidorWs();
@@ -47,8 +50,32 @@ public class TerminalSessionTests
         await hub.EnviarAsync(new HeartbeatMessage());
         Assert.Equal("loja::caixa", (await hub.EsperarAsync<HbAckMessage>(MessageType.HB_ACK)).SessionId);
 
+        var queda = Stopwatch.StartNew();
         await hub.DerrubarAsync();
         await hub.EsperarAsync<RegistrationMessage>(MessageType.REGISTRATION, n: 2);
+        Assert.True(queda.Elapsed >= TimeSpan.FromSeconds(0.9), $"reconectou em {queda.Elapsed}, sem a espera base de 1 s");
+    }
+
+    /// <summary>Conta as tentativas de conexão pelo log.</summary>
+    private sealed class Tentativas : ILogger<WebSocketConnection>
+    {
+        public int Total;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel l, EventId e, TState s, Exception? ex, Func<TState, Exception?, string> f)
+        {
+            if (f(s, ex).StartsWith("Conectando")) Interlocked.Increment(ref Total);
+        }
+    }
+
+    [Fact]
+    public async Task Hub_fora_do_ar_segue_tentando_depois_de_trinta_e_uma_falhas()
+    {
+        // Base 2 s e teto 0: as tentativas seguem sem espera, e a 31ª dobraria 2 s para além do int.
+        var log = new Tentativas();
+        using var conexao = new WebSocketConnection($"ws://127.0.0.1:{ServidorWs.PortaLivre()}/clients/", "t", 2, 0, log);
+        await conexao.StartAsync(CancellationToken.None);
+        await Esperar.Ate(() => log.Total > 40);
     }
 
     [Fact]

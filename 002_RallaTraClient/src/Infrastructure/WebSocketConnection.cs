@@ -129,9 +129,10 @@ public class WebSocketConnection : IDisposable
             // Checked again because the catch blocks above fall through to the delay.
             if (ct.IsCancellationRequested) break;
 
-            // Backoff exponencial com teto
-            var delay = Math.Min(
-                _baseDelaySeconds * (int)Math.Pow(2, attempt - 1),
+            // Backoff exponencial com teto, calculado em double para não estourar o int; depois
+            // de uma conexão que caiu (attempt zerado) a espera é a base, não zero.
+            var delay = (int)Math.Min(
+                _baseDelaySeconds * Math.Pow(2, Math.Max(attempt, 1) - 1),
                 _maxDelaySeconds);
 
             _logger.LogInformation(
