@@ -54,7 +54,7 @@ public class AcbrTagParserTests
     [Fact]
     public void Tags_ignoradas_descartam_o_conteudo_e_texto_solto_fica()
     {
-        Assert.Empty(Linha("<bmp>dados</bmp>resto").Segmentos);
+        Assert.Equal([new Segmento(SegTipo.Texto, "resto")], Linha("<bmp>dados</bmp>resto").Segmentos);
         Assert.Equal([new Segmento(SegTipo.Texto, "fim")], Linha("<ignorar_tags><n>x</ignorar_tags>fim").Segmentos);
         Assert.Equal([new Segmento(SegTipo.Texto, "a"), new Segmento(SegTipo.Texto, "<b")], Linha("a<b").Segmentos);
     }
@@ -105,14 +105,15 @@ public class EscPosNetDriverTests
     }
 
     [Fact]
-    public async Task Tags_qrcode_e_codigo_de_barras_saem_em_comandos_GS()
+    public async Task Tags_qrcode_e_codigo_de_barras_saem_em_comandos_GS_e_a_linha_centrada_seguinte_centra_de_novo()
     {
-        var bytes = await ImprimirAsync("<qrcode>ab</qrcode>\n<code128>12</code128>", PrintMode.Tags, c => c.CortarPapel = false);
+        var bytes = await ImprimirAsync("<ce><qrcode>ab</qrcode>\n<code128>12</code128>\n<ce>fim", PrintMode.Tags, c => c.CortarPapel = false);
         var qr = B(0x1D, '(', 'k', 4, 0, 49, 65, 50, 0, 0x1D, '(', 'k', 3, 0, 49, 67, 4, 0x1D, '(', 'k', 3, 0, 49, 69, 48,
             0x1D, '(', 'k', 5, 0, 49, 80, 48, "ab", 0x1D, '(', 'k', 3, 0, 49, 81, 48);
         var barras = B(0x1D, 'h', 80, 0x1D, 'w', 3, 0x1D, 'H', 2, 0x1D, 'k', 73, 4, "{B12");
         Assert.True(bytes.AsSpan().IndexOf(qr) > 0);
         Assert.True(bytes.AsSpan().IndexOf(barras) > 0);
+        Assert.True(bytes.AsSpan().EndsWith(B(0x1B, 'a', 1, "fim", 0x0A)));
     }
 
     [Fact]

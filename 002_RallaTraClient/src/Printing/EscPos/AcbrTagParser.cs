@@ -189,6 +189,9 @@ namespace RallaTra.Client.Printing.EscPos
                     var conteudo = blocoBuf.ToString(); blocoBuf.Clear();
                     if (!ignorarModo && _tagBloco.TryGetValue(tagName, out _))
                         toks.Add(new Tok(TokTipo.Bloco, Tag: tagName, Valor: conteudo));
+                    // Only an ignorable block can be open while ignore mode is on, so its close
+                    // ends that mode too and the rest of the line is kept.
+                    ignorarModo = false;
                     blocoAtivo = "";
                     continue;
                 }
@@ -205,8 +208,7 @@ namespace RallaTra.Client.Printing.EscPos
                     if (_tagBloco.ContainsKey(tagName) || _tagBlocoIgnorar.Contains(tagName))
                     {
                         blocoAtivo = tagName;
-                        // Ignorable blocks also switch on ignore mode. This mode is not switched
-                        // off when the block closes, so the rest of the line is dropped.
+                        // Ignorable blocks also switch on ignore mode until the block closes.
                         if (_tagBlocoIgnorar.Contains(tagName)) { ignorarModo = true; continue; }
                         continue;
                     }

@@ -241,7 +241,7 @@ namespace RallaTra.Client.Printing.EscPos {
                 if (linha.Tipo is LinhaTipo.AlignLeft or LinhaTipo.AlignCenter or LinhaTipo.AlignRight)
                     AplicarAlign(encoder, chunks, linha.Tipo, ref alinEmissao);
 
-                EmitirLinhaTexto(encoder, chunks, linha.Segmentos, largura);
+                EmitirLinhaTexto(encoder, chunks, linha.Segmentos, largura, ref alinEmissao);
             }
 
             // The automatic final cut is skipped when the parser already saw a closing cut, so the
@@ -257,7 +257,8 @@ namespace RallaTra.Client.Printing.EscPos {
             EPSON e,
             List<byte[]> chunks,
             List<Segmento> segs,
-            int colunas) {
+            int colunas,
+            ref LinhaTipo alinEmissao) {
             if (segs.Count == 0)
             {
                 chunks.Add(e.PrintLine(""));
@@ -303,13 +304,13 @@ namespace RallaTra.Client.Printing.EscPos {
                         break;
 
                     case SegTipo.QrCode:
-                        EmitirQrCode(e, chunks, seg.Valor);
+                        EmitirQrCode(e, chunks, seg.Valor, ref alinEmissao);
                         if (i == ultimoConteudo)
                             chunks.Add(e.PrintLine(""));
                         break;
 
                     case SegTipo.Barcode:
-                        EmitirBarcode(e, chunks, seg.Tag, seg.Valor);
+                        EmitirBarcode(e, chunks, seg.Tag, seg.Valor, ref alinEmissao);
                         if (i == ultimoConteudo)
                             chunks.Add(e.PrintLine(""));
                         break;
@@ -329,7 +330,7 @@ namespace RallaTra.Client.Printing.EscPos {
         /// <summary>
         /// Emite QR Code ESC/POS a partir da tag {QRCode}.
         /// </summary>
-        private void EmitirQrCode(EPSON e, List<byte[]> chunks, string dados)
+        private void EmitirQrCode(EPSON e, List<byte[]> chunks, string dados, ref LinhaTipo alinEmissao)
         {
             if (string.IsNullOrWhiteSpace(dados))
             {
@@ -341,8 +342,8 @@ namespace RallaTra.Client.Printing.EscPos {
 
             try
             {
-                // The QR code is centered and the alignment is then forced to left, which does not
-                // update the tracked alignment in BuildTagsPayload.
+                // The QR code is centered and the alignment is then forced to left, and the tracked
+                // alignment of BuildTagsPayload follows, so a later centered line centers again.
                 chunks.Add(e.CenterAlign());
                 chunks.Add(e.PrintQRCode(
                     dados,
@@ -351,6 +352,7 @@ namespace RallaTra.Client.Printing.EscPos {
                     CorrectionLevel2DCode.PERCENT_7));
                 chunks.Add(e.PrintLine(""));
                 chunks.Add(e.LeftAlign());
+                alinEmissao = LinhaTipo.AlignLeft;
             }
             catch (Exception ex)
             {
@@ -369,7 +371,8 @@ namespace RallaTra.Client.Printing.EscPos {
             EPSON e,
             List<byte[]> chunks,
             string tag,
-            string dados)
+            string dados,
+            ref LinhaTipo alinEmissao)
         {
             if (string.IsNullOrWhiteSpace(dados))
             {
@@ -411,6 +414,7 @@ namespace RallaTra.Client.Printing.EscPos {
                     BarcodeCode.CODE_B));
                 chunks.Add(e.PrintLine(""));
                 chunks.Add(e.LeftAlign());
+                alinEmissao = LinhaTipo.AlignLeft;
             }
             catch (Exception ex)
             {
