@@ -152,9 +152,9 @@ public class DispositivoTests
 
     [Theory]
     [InlineData("wss://hub.exemplo:8443/clients", "https://hub.exemplo:8443/atualizacao/")]
-    [InlineData("ws://localhost:8080/clients", "http://localhost:8080/atualizacao/")]
+    [InlineData("ws://localhost:8080/clients", null)]
     [InlineData("http://localhost:8080/clients", null)]
     [InlineData("não é url", null)]
-    public void UrlDeAtualizacao_usa_o_mesmo_host_e_porta_da_conexao(string ws, string? esperado)
+    public void UrlDeAtualizacao_usa_o_mesmo_host_e_porta_da_conexao_so_por_https(string ws, string? esperado)
         => Assert.Equal(esperado, Atualizador.UrlDeAtualizacao(ws)?.ToString());
 }

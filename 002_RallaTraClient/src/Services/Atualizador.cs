@@ -11,8 +11,8 @@ using RallaTra.Shared.Models;
 namespace RallaTra.Client.Services;
 
 /// <summary>
-/// Auto-atualização do cliente. Baixa o instalador do mesmo host do WebSocket,
-/// confere o SHA-256 e instala com switches silenciosos.
+/// Auto-atualização do cliente. Baixa o instalador do mesmo host do WebSocket, só por
+/// https (conexão wss), confere o SHA-256 e instala com switches silenciosos.
 /// </summary>
 /// <remarks>
 /// O instalador roda num PowerShell separado, que espera o setup terminar e depois
@@ -32,8 +32,9 @@ public sealed class Atualizador
     public Atualizador(AppSettings settings, ILogger<Atualizador> logger)
     {
         this.logger = logger;
-        // Null when the WebSocket URL is not ws or wss; AtualizarAsync then reports it cannot
-        // update.
+        // Null when the WebSocket URL is not wss: the installer runs with the service's rights, so
+        // neither it nor its hash is fetched over plain http. AtualizarAsync then reports it
+        // cannot update.
         _base = UrlDeAtualizacao(settings.Server.WebSocketUrl);
     }
 
@@ -49,7 +50,9 @@ public sealed class Atualizador
     {
         if (!Habilitado || _base is null)
         {
-            return "A atualização automática só funciona no RallaTra instalado pelo RallaTraSetup.";
+            return Habilitado
+                ? "A atualização automática só baixa o instalador por conexão segura (wss://)."
+                : "A atualização automática só funciona no RallaTra instalado pelo RallaTraSetup.";
         }
 
         // Zero timeout: a second request gets an answer at once instead of queuing behind a
@@ -174,10 +177,10 @@ public sealed class Atualizador
     }
 
     /// <summary>
-    /// <c>wss://host:porta</c> → a pasta de atualização no mesmo host e porta da conexão.
+    /// <c>wss://host:porta</c> → a pasta de atualização no mesmo host e porta da conexão, por https.
     /// </summary>
     internal static Uri? UrlDeAtualizacao(string webSocketUrl)
-        => Uri.TryCreate(webSocketUrl, UriKind.Absolute, out var ws) && ws.Scheme is "ws" or "wss"
-            ? new UriBuilder(ws) { Scheme = ws.Scheme == "wss" ? "https" : "http", Path = "/atualizacao/" }.Uri
+        => Uri.TryCreate(webSocketUrl, UriKind.Absolute, out var ws) && ws.Scheme == "wss"
+            ? new UriBuilder(ws) { Scheme = "https", Path = "/atualizacao/" }.Uri
             : null;
 }
