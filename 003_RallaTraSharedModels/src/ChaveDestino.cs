@@ -89,10 +89,11 @@ public readonly record struct ChaveDestino(string Tenant, string Nome)
             return false;
         }
 
-        // This check runs after trimming, so a separator hidden by outer spaces is still found.
-        if (normalizado.Contains(Separador))
+        // This check runs after trimming, so a separator hidden by outer spaces is still found. A
+        // ':' at either end would join with the separator ("a:" + "::" + "b" = "a" + "::" + ":b").
+        if (normalizado.Contains(Separador) || normalizado.StartsWith(':') || normalizado.EndsWith(':'))
         {
-            motivo = "'::' é o separador da identidade — não pode aparecer em tenant/nome.";
+            motivo = "'::' é o separador da identidade — não pode aparecer em tenant/nome, nem ':' nas pontas.";
             return false;
         }
 

@@ -16,6 +16,8 @@ public class ChaveDestinoTests
     [InlineData(null, "::", "tenant inválido: não pode ser vazio.")]
     [InlineData("loja", "   ", "nome inválido: não pode ser vazio.")]
     [InlineData("lo::ja", "caixa", "tenant inválido: '::'")]
+    [InlineData("loja:", "caixa", "tenant inválido: '::'")]
+    [InlineData("loja", ":caixa", "nome inválido: '::'")]
     [InlineData("loja", "#c1", "nome inválido: '#' no início")]
     [InlineData("loja", "cai\txa", "nome inválido: caracteres de controle")]
     public void TryCriar_recusa_com_o_motivo(string? tenant, string? nome, string inicio)
