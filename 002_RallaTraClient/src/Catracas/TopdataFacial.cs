@@ -45,6 +45,7 @@ public sealed class TopdataFacial
 
         var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
         string? sn = null;
+        var registro = default(DateTime);
         var buf = new byte[64 * 1024];
         try
         {
@@ -65,7 +66,7 @@ public sealed class TopdataFacial
                 if (cmd == "reg")
                 {
                     sn = (string?)msg["sn"];
-                    if (sn != null) _conectados[sn] = DateTime.UtcNow;
+                    if (sn != null) _conectados[sn] = registro = DateTime.UtcNow;
                     _log.LogInformation("Topdata facial conectou | SN={S} | Cadastrado={C}", sn, sn != null && _leitores.ContainsKey(sn));
                 }
                 else if (cmd == "sendlog")
@@ -89,7 +90,8 @@ public sealed class TopdataFacial
         }
         finally
         {
-            if (sn != null) _conectados.TryRemove(sn, out _);
+            // Só a entrada desta conexão: um leitor que já voltou com o mesmo número de série fica online.
+            if (sn != null) _conectados.TryRemove(KeyValuePair.Create(sn, registro));
             ws.Dispose();
         }
     }

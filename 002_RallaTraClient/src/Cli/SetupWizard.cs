@@ -402,12 +402,14 @@ public static class SetupWizard
         try
         {
             var json = await File.ReadAllTextAsync(_terminaisPath);
-            // Any read or parse failure, or a JSON null, yields an empty list, so edit mode
-            // quietly starts from zero.
-            return JsonHelper.Deserialize<List<TerminalConfig>>(json) ?? [];
+            // A read or parse failure, or a JSON null, is shown before edit mode starts from zero.
+            return JsonHelper.Deserialize<List<TerminalConfig>>(json)
+                ?? throw new JsonException("não é uma lista de terminais válida.");
         }
-        catch
+        catch (Exception ex)
         {
+            CliHelpers.Erro($"Não foi possível ler {_terminaisPath}: {ex.Message}");
+            CliHelpers.Aviso("Salvar substitui o arquivo pelos terminais configurados agora (o atual vai para o backup).");
             return [];
         }
     }

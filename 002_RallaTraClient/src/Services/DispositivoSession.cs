@@ -34,6 +34,7 @@ public sealed class DispositivoSession : IAsyncDisposable
     private sealed record FilaDaPorta(Channel<PrintJob> Canal, IPrinterDriver Driver);
 
     private readonly Dictionary<string, FilaDaPorta> _filas = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<Task> _consumidores = new();
     private readonly object _trava = new();
 
     public DispositivoSession(AppSettings settings, WebSocketConnection ws, JobLedger ledger,
@@ -236,7 +237,9 @@ public sealed class DispositivoSession : IAsyncDisposable
             var ct = _cts?.Token ?? CancellationToken.None;
             // There is one consumer per port, so jobs for the same printer print one at a time and
             // in arrival order, while different printers print in parallel.
-            _ = Task.Run(() => ConsumirAsync(fila, ct), ct);
+            var consumidor = Task.Run(() => ConsumirAsync(fila, ct), ct);
+            // Only consumers with the session's token stop on DisposeAsync, which waits for them.
+            if (_cts != null) _consumidores.Add(consumidor);
             return fila;
         }
     }
@@ -281,17 +284,20 @@ public sealed class DispositivoSession : IAsyncDisposable
             PrintMode.Teste, $"teste-{DateTime.Now:HHmmss}", ct);
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         // Cancelling the linked source stops the discovery loop, the ledger purge loop, the
-        // WebSocket reconnection and the queue consumers started with its token.
+        // WebSocket reconnection and the queue consumers started with its token; the jobs being
+        // printed end before the connection and drivers go.
         _cts?.Cancel();
+        Task[] consumidores;
+        lock (_trava) consumidores = _consumidores.ToArray();
+        await Task.WhenAll(consumidores).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         _cts?.Dispose();
         _ws.Dispose();
         // Drivers are disposed under the lock so that no queue is added while the dictionary is
         // being enumerated.
         lock (_trava) foreach (var f in _filas.Values) f.Driver.Dispose();
-        return ValueTask.CompletedTask;
     }
 
     /// <summary>O que fica gravado no disco: o segredo deste computador e quando foi criado.</summary>

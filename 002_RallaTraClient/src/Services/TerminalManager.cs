@@ -97,6 +97,9 @@ public class TerminalManager : BackgroundService
     public override async Task StopAsync(CancellationToken ct)
     {
         _logger.LogInformation("Encerrando TerminalManager...");
+        // ExecuteAsync is cancelled and awaited first, so no session is still being added while
+        // the list is disposed and cleared.
+        await base.StopAsync(ct);
         // Each disposal catches its own exception so that one failing session does not stop the
         // others from closing.
         await Task.WhenAll(_sessions.Select(async s =>
@@ -108,8 +111,6 @@ public class TerminalManager : BackgroundService
 
         if (_dispositivo is not null) await _dispositivo.DisposeAsync();
         if (_catracas is not null) await _catracas.DisposeAsync();
-
-        await base.StopAsync(ct);
     }
 
     // ---------- Dispositivo (modo "um aparelho por loja") ----------

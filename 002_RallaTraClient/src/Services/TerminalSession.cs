@@ -28,6 +28,7 @@ public class TerminalSession : IAsyncDisposable
     private readonly ILogger<TerminalSession> _logger;
 
     private CancellationTokenSource? _cts;
+    private Task? _loopJobs;
 
     private readonly ConcurrentQueue<PrintJob> _jobQueue = new();
 
@@ -79,7 +80,7 @@ public class TerminalSession : IAsyncDisposable
 
         // Both loops are fire-and-forget and share the linked token, so cancelling _cts in
         // DisposeAsync stops them along with the connection.
-        _ = Task.Run(() => JobProcessingLoopAsync(_cts.Token), _cts.Token);
+        _loopJobs = Task.Run(() => JobProcessingLoopAsync(_cts.Token), _cts.Token);
         _ = Task.Run(() => LedgerPurgeLoopAsync(_ledger, _cts.Token), _cts.Token);
 
         await _ws.StartAsync(_cts.Token);
@@ -250,11 +251,11 @@ public class TerminalSession : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // Cancel comes before disposing the connection and driver so the loops stop taking new
-        // work first.
+        // work first, and the job being printed ends before the driver and connection go.
         _cts?.Cancel();
+        await (_loopJobs ?? Task.CompletedTask).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         _cts?.Dispose();
         _ws.Dispose();
         _driver.Dispose();
-        await Task.CompletedTask;
     }
 }

@@ -135,6 +135,7 @@ public static class PortaImpressora
                 throw new Win32Exception(Marshal.GetLastWin32Error(),
                     $"Spooler recusou o job em '{impressora}'.");
 
+            var gravou = false;
             try
             {
                 Winspool.StartPagePrinter(printer);
@@ -145,12 +146,15 @@ public static class PortaImpressora
                     throw new Win32Exception(Marshal.GetLastWin32Error(),
                         $"Spooler aceitou {gravados} de {dados.Length} bytes em '{impressora}'.");
                 Winspool.EndPagePrinter(printer);
+                gravou = true;
             }
             finally
             {
                 // This runs in finally, so the document is closed even when the write fails. Only
-                // after that does the queue hold a job that can be waited on or deleted.
+                // after that does the queue hold a job that can be waited on or deleted, so a
+                // failed or partial write is deleted then and never prints after the failure.
                 Winspool.EndDocPrinter(printer);
+                if (!gravou) Winspool.CancelarJob(printer, jobId);
             }
 
             await AguardarFilaAsync(printer, jobId, impressora, PrazoDoSpooler, ct);
