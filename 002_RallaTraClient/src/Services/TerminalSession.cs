@@ -78,8 +78,8 @@ public class TerminalSession : IAsyncDisposable
         // pending acks see persisted state.
         await _ledger.LoadAsync();
 
-        // Both loops are fire-and-forget and share the linked token, so cancelling _cts in
-        // DisposeAsync stops them along with the connection.
+        // Both loops share the linked token, so cancelling _cts in DisposeAsync stops them along
+        // with the connection; the job loop is kept so DisposeAsync can wait for its job.
         _loopJobs = Task.Run(() => JobProcessingLoopAsync(_cts.Token), _cts.Token);
         _ = Task.Run(() => LedgerPurgeLoopAsync(_ledger, _cts.Token), _cts.Token);
 
