@@ -151,7 +151,7 @@ public sealed class Topdata : IAsyncDisposable
         // clean.
         EasyInner.FecharPortaComunicacao();
         var r = EasyInner.AbrirPortaComunicacao(_porta);
-        if (r != 0) throw new InvalidOperationException($"não abriu a porta {_porta} (retorno {r})");
+        if (r != EasyInner.Ok) throw new InvalidOperationException($"não abriu a porta {_porta} (retorno {r})");
         _portaAberta = true;
         _erroGeral = null;
         _logger.LogInformation("Topdata: porta {P} aberta, aguardando as catracas", _porta);
@@ -216,7 +216,7 @@ public sealed class Topdata : IAsyncDisposable
         byte d = 0, m = 0, a = 0, h = 0, mi = 0, s = 0;
         // The clock read serves as the connectivity probe. A non-zero return means no answer, and
         // the retry comes 10s later.
-        if (EasyInner.ReceberRelogio(c.Numero, ref d, ref m, ref a, ref h, ref mi, ref s) != 0)
+        if (EasyInner.ReceberRelogio(c.Numero, ref d, ref m, ref a, ref h, ref mi, ref s) != EasyInner.Ok)
         {
             Avisar(c, false, $"aguardando a catraca conectar na porta {_porta}");
             c.ProximaTentativa = DateTime.Now.AddSeconds(10);
@@ -235,15 +235,15 @@ public sealed class Topdata : IAsyncDisposable
     {
         // The contingency flag is read once here so the online/offline settings, the offline
         // message and the access-list type all use the same value within one configuration pass.
-        var contingenciaAntiga = c.Cfg.Contingencia;
+        var contingencia = c.Cfg.Contingencia;
         var oper = Operacao(c.Cfg.Sentido, c.Cfg.Invertida);
         EasyInner.HabilitarMudancaOnLineOffLine(ConexaoTcpPortaFixa, SegundosParaOffline);
         EasyInner.DefinirConfiguracaoTecladoOnLine(0, 0, 0, 0);
         EasyInner.DefinirEntradasMudancaOnLine(FormaEntrada(oper));
         // The offline entry operation is 0 unless contingency is on. Without it the board
         // authorizes nothing while disconnected.
-        EasyInner.DefinirEntradasMudancaOffLine(0, contingenciaAntiga ? oper : (byte)0, 0, 0);
-        EasyInner.DefinirMensagemPadraoMudancaOffLine(1, contingenciaAntiga ? "  MODO OFFLINE  " : "  SEM CONEXAO   ");
+        EasyInner.DefinirEntradasMudancaOffLine(0, contingencia ? oper : (byte)0, 0, 0);
+        EasyInner.DefinirMensagemPadraoMudancaOffLine(1, contingencia ? "  MODO OFFLINE  " : "  SEM CONEXAO   ");
         EasyInner.DefinirMensagemPadraoMudancaOnLine(1, Display(MensagemPadrao));
         Exigir(EasyInner.EnviarConfiguracoesMudancaAutomaticaOnLineOffLine(c.Numero), "mudança online/offline");
         EasyInner.DefinirPadraoCartao(PadraoLivre);
@@ -260,14 +260,14 @@ public sealed class Topdata : IAsyncDisposable
         EasyInner.RegistrarAcessoNegado(0);
         EasyInner.DefinirFuncaoDefaultLeitoresProximidade(FuncaoDefault(c.Cfg.Sentido, c.Cfg.Invertida));
         EasyInner.ReceberDataHoraDadosOnLine(1);
-        EasyInner.DefinirTipoListaAcesso((byte)(contingenciaAntiga ? 1 : 0));
+        EasyInner.DefinirTipoListaAcesso((byte)(contingencia ? 1 : 0));
         Exigir(EasyInner.EnviarConfiguracoes(c.Numero), "configurações");
         c.PrecisaConfigurar = false;
         // Resetting to -1 forces the contingency list to be sent again after every configuration,
         // since -1 never equals a real list version.
         c.ListaEnviada = -1;
         _logger.LogInformation("Topdata Inner {N} configurado ({S}{I}{C})", c.Numero, c.Cfg.Sentido,
-            c.Cfg.Invertida ? ", invertida" : "", contingenciaAntiga ? ", com contingência" : "");
+            c.Cfg.Invertida ? ", invertida" : "", contingencia ? ", com contingência" : "");
         Avisar(c, true, null);
         Reabrir(c);
     }
@@ -289,9 +289,9 @@ public sealed class Topdata : IAsyncDisposable
         // The list is sent before any read, and this step ends after it. The read starts on the
         // next pass.
         if (c.Cfg.Contingencia && c.ListaEnviada != _versaoCodigos) { EnviarLista(c); return; }
-        byte oper = 0, origem = 0, d = 0, g = 0, mm = 0, s = 0, si = 0, no = 0;
+        byte complemento = 0, origem = 0, dia = 0, mes = 0, ano = 0, hora = 0, minuto = 0, segundo = 0;
         var codigo = new StringBuilder(64);
-        if (EasyInner.ReceberDadosOnLine_ComLetras(c.Numero, ref origem, ref oper, codigo, ref d, ref g, ref mm, ref s, ref si, ref no) != 0)
+        if (EasyInner.ReceberDadosOnLine_ComLetras(c.Numero, ref origem, ref complemento, codigo, ref dia, ref mes, ref ano, ref hora, ref minuto, ref segundo) != EasyInner.Ok)
         {
             Pingar(c);
             return;
@@ -354,7 +354,7 @@ public sealed class Topdata : IAsyncDisposable
         EasyInner.EnviarMensagemPadraoOnLine(c.Numero, 0, string.IsNullOrEmpty(r.Nome) ? Display(r.Mensagem) : Linha(r.Mensagem) + Linha(Decisor.Display(r.Nome)));
         EasyInner.AcionarBipCurto(c.Numero);
         var rc = Liberar(c.Numero, Fisico(c.Cfg.Sentido, c.Cfg.Invertida));
-        if (rc != 0)
+        if (rc != EasyInner.Ok)
         {
             // a cancela nao abriu: o giro nao conta.
             _decisor.Giro(c.Cfg.Id, false);
@@ -367,18 +367,18 @@ public sealed class Topdata : IAsyncDisposable
 
     private void AguardaGiro(Inner c)
     {
-        byte oper = 0, origem = 0, a = 0, b = 0, d = 0, g = 0, mm = 0, s = 0;
+        byte complemento = 0, origem = 0, dia = 0, mes = 0, ano = 0, hora = 0, minuto = 0, segundo = 0;
         var codigo = new StringBuilder(64);
-        if (EasyInner.ReceberDadosOnLine(c.Numero, ref origem, ref oper, codigo, ref a, ref b, ref d, ref g, ref mm, ref s) == 0)
+        if (EasyInner.ReceberDadosOnLine(c.Numero, ref origem, ref complemento, codigo, ref dia, ref mes, ref ano, ref hora, ref minuto, ref segundo) == EasyInner.Ok)
         {
             c.UltimoPing = DateTime.Now;
             // 5 = fim do acionamento (a cancela fechou), 6 = giro contado: os dois soltam
             // o controle para a proxima leitura.
-            if (origem is 5 or 6)
+            if (origem is OrigemFimAcionamento or OrigemGiro)
             {
                 // LeituraId is null after a panel release or a timed-out decision. In those cases
                 // no turn is reported to the decisor.
-                if (c.LeituraId is not null) _decisor.Giro(c.Cfg.Id, origem == 6);
+                if (c.LeituraId is not null) _decisor.Giro(c.Cfg.Id, origem == OrigemGiro);
                 Reabrir(c);
             }
             return;
@@ -406,7 +406,7 @@ public sealed class Topdata : IAsyncDisposable
         {
             EasyInner.EnviarMensagemPadraoOnLine(c.Numero, 0, Display("Liberado pelo painel"));
             var rc = Liberar(c.Numero, Fisico(sentido, c.Cfg.Invertida));
-            if (rc != 0) return (false, $"Liberação recusada (retorno {rc}).");
+            if (rc != EasyInner.Ok) return (false, $"Liberação recusada (retorno {rc}).");
             c.LeituraId = null;
             c.LiberadoEm = DateTime.Now;
             c.Fase = Fase.AguardaGiro;
@@ -422,7 +422,7 @@ public sealed class Topdata : IAsyncDisposable
     {
         if (DateTime.Now - c.UltimoPing < IntervaloPing) return;
         c.UltimoPing = DateTime.Now;
-        if (EasyInner.PingOnLine(c.Numero) == 0) { c.FalhasPing = 0; return; }
+        if (EasyInner.PingOnLine(c.Numero) == EasyInner.Ok) { c.FalhasPing = 0; return; }
         // Three failed pings in a row make this throw, and Passo then reconnects the inner. The
         // pings are at least IntervaloPing (3s) apart, so that is roughly 9s of silence.
         if (++c.FalhasPing >= 3) throw new InvalidOperationException("sem resposta ao ping");
@@ -448,7 +448,7 @@ public sealed class Topdata : IAsyncDisposable
 
     private static void Exigir(byte retorno, string oque)
     {
-        if (retorno != 0) throw new InvalidOperationException($"falha ao enviar {oque} (retorno {retorno})");
+        if (retorno != EasyInner.Ok) throw new InvalidOperationException($"falha ao enviar {oque} (retorno {retorno})");
     }
 
     /// <summary>
