@@ -7,7 +7,6 @@ using RallaTra.Client.Printing;
 using RallaTra.Client.Printing.EscPos;
 using RallaTra.Shared.Infrastructure;
 using RallaTra.Shared.Models;
-using WebSocketConnection = RallaTra.Client.Infrastructure.WebSocketConnection;
 
 namespace RallaTra.Client.Services;
 
@@ -134,8 +133,8 @@ public sealed class DispositivoSession : IAsyncDisposable
         Maquina = Environment.MachineName,
         Versao = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(),
         Impressoras = Estado.Impressoras,
-        CredenciaisVersao = _catracas?.ListaGuardada.Item1,
-        CredenciaisConta = _catracas?.ListaGuardada.Item2
+        CredenciaisVersao = _catracas?.ListaGuardada.Versao,
+        CredenciaisConta = _catracas?.ListaGuardada.ContaId
     });
 
     private async Task AoReceberAsync(string json)
