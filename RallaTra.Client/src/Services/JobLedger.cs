@@ -6,7 +6,7 @@ using RallaTra.Shared.Models;
 namespace RallaTra.Client.Services;
 
 /// <summary>
-/// Ledger de JOB no client (Fase 4 da tabela de resiliência).
+/// Ledger de JOB no client.
 ///
 /// Registra cada JOB pelo caminho de vida: Received → Printing → Printed → Acked.
 /// Persiste em JSON (atômico, via <see cref="JsonHelper.SalvarArquivo{T}"/>) a cada transição.
