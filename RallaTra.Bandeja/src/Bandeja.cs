@@ -271,7 +271,7 @@ internal sealed class Bandeja : ApplicationContext
 
     private void MostrarDetalhes()
     {
-        var linhas = _estado switch
+        var texto = _estado switch
         {
             null => "O serviço do RallaTra (RallaTraClient) não está rodando neste computador.",
             { Pendente: true } e =>
@@ -285,7 +285,6 @@ internal sealed class Bandeja : ApplicationContext
                     string.Join("\n", e.Catracas.Select(k => $"  • {k.Nome}: {(k.Online ? "online" : "offline")}" +
                         (k.Erro == null ? "" : $" ({k.Erro})")))),
         };
-        var texto = linhas;
         // The last server error and the version are added whatever the state, so they also show on
         // the pending screen.
         if (_estado?.Erro is { } erro) texto += $"\n\nÚltimo erro do servidor: {erro}";

@@ -118,7 +118,7 @@ public static class SetupWizard
             // The normalized tenant and name from ChaveDestino replace what was typed, and
             // TerminalId is its text form (tenant::nome), so the saved id always matches the
             // broker key.
-            if (ChaveDestino.TryCriar(terminal.Tenant, terminal.Nome, out chaveDestino!, out erroDestino!))
+            if (ChaveDestino.TryCriar(terminal.Tenant, terminal.Nome, out chaveDestino, out erroDestino))
             {
                 terminal.Tenant = chaveDestino.Tenant;
                 terminal.Nome = chaveDestino.Nome;

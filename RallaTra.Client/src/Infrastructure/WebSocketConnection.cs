@@ -159,7 +159,6 @@ public class WebSocketConnection : IDisposable
         _loopCts = null;
 
         _ws?.Dispose();
-        _ws = null;
         _ws = new ClientWebSocket();
         // Keep-alive pings every 15 s, and the link is dropped when a pong is not seen within a
         // further 15 s, so a dead peer turns State away from Open and WaitForDisconnectAsync
