@@ -3,7 +3,7 @@ namespace RallaTra.Client.Config;
 /// <summary>
 /// Configurações da aplicação.
 /// Servidor e resiliência vêm do appsettings.json.
-/// Identidade (terminal_id, tenant) vem do rallatra.json.
+/// Identidade (terminal_id, tenant) vem do terminals.json.
 /// </summary>
 public class AppSettings
 {
@@ -33,16 +33,16 @@ public class DispositivoSettings
     /// <summary>Caminho do arquivo de dispositivos do orionaccess-one.</summary>
     public string Arquivo { get; set; } = string.Empty;
 
-    /// <summary>Porta onde o estado local é exposto para o plugin (loopback).</summary>
+    /// <summary>Porta onde o estado local é exposto para a bandeja (loopback).</summary>
     public int PortaEstadoLocal { get; set; } = 18089;
 
-    /// <summary>Atualização do estado onLine em segundo plano (30s como o legado).</summary>
+    /// <summary>Intervalo da redescoberta das impressoras em segundo plano (30 s).</summary>
     public int IntervaloDescobertaSegundos { get; set; } = 30;
 
-    /// <summary>Porta servidor do Facial 4.2 (18090 por padrão).</summary>
+    /// <summary>Porta da escuta na rede local que recebe as leituras da Control iD (18090 por padrão).</summary>
     public int PortaCatracas { get; set; } = 18090;
 
-    /// <summary>Host do Facial 4.2: "+" (default) aceita sessões Modnt; IP limita.</summary>
+    /// <summary>Host das escutas das catracas: "+" (default) aceita qualquer endereço; IP limita.</summary>
     public string HostCatracas { get; set; } = "+";
 
     /// <summary>Porta da TOPDATA (3570).</summary>
@@ -51,7 +51,7 @@ public class DispositivoSettings
     /// <summary>Porta da TOPDATA Facial (7792).</summary>
     public int PortaTopdataFacial { get; set; } = 7792;
 
-    /// <summary>Prazo do ping TCP para o esDevice latch-online (default 1500 ms).</summary>
+    /// <summary>Prazo da consulta online ao servidor antes de negar a leitura (default 1500 ms).</summary>
     public int PrazoOnlineMs { get; set; } = 1500;
 
     /// <summary>Janela de contagem de giros da catraca (default 30 s).</summary>

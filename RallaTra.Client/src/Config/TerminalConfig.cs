@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RallaTra.Client.Config;
 
 /// <summary>
-/// Configuração do terminal (arquivo rallatra.json).
+/// Configuração do terminal (arquivo terminals.json).
 /// </summary>
 public class TerminalConfig
 {

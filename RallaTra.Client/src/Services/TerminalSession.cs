@@ -11,7 +11,7 @@ namespace RallaTra.Client.Services;
 
 /// <summary>
 /// Orquestra o ciclo de vida de um terminal individual.
-/// Cada terminal do appsettings.json recebe sua própria instância independente.
+/// Cada terminal do terminals.json recebe sua própria instância independente.
 ///
 /// Fluxo de um JOB:
 ///   Server → [JOB] → HandleMessageAsync → ProcessadorJobs.AdmitirAsync
