@@ -12,19 +12,19 @@ internal static class CliHelpers
     internal static void Titulo(string texto)
     {
         Console.ForegroundColor = ConsoleColor.Cyan;
-        // Prints a rule of 61 "═" characters: one char plus a 60-wide padded string.
-        Console.WriteLine($"\n{'═',0}{('═').ToString().PadRight(60, '═')}");
+        // Prints a rule of 61 "═" characters above and below the title.
+        Console.WriteLine($"\n{new string('═', 61)}");
         Console.WriteLine($"  {texto}");
-        Console.WriteLine($"{'═',0}{('═').ToString().PadRight(60, '═')}");
+        Console.WriteLine(new string('═', 61));
         Console.ResetColor();
     }
 
     internal static void Secao(string texto)
     {
         Console.ForegroundColor = ConsoleColor.Yellow;
-        // The trailing rule shrinks as the title grows so lines line up; Math.Max keeps the pad at
-        // zero for titles longer than 50 characters.
-        Console.WriteLine($"\n── {texto} {'─'.ToString().PadRight(Math.Max(0,50 - texto.Length), '─')}");
+        // The trailing rule shrinks as the title grows so lines line up; Math.Max keeps one dash
+        // for titles of 50 characters or more.
+        Console.WriteLine($"\n── {texto} {new string('─', Math.Max(1, 50 - texto.Length))}");
         Console.ResetColor();
     }
 
