@@ -95,11 +95,10 @@ public sealed class ApiLocal
             if (path == "/atualizar" && req.HttpMethod == "POST")
             {
                 // A resposta sai antes de o instalador reiniciar o serviço.
-                var resp = ctx.Response;
                 // Passing null makes the updater fetch client.json itself; manual skips the
                 // attempt limit and the random delay.
                 var resultado = await _atualizador.AtualizarAsync(null, manual: true, ct);
-                await Responder(resp, 200, new { mensagem = resultado });
+                await Responder(ctx.Response, 200, new { mensagem = resultado });
                 return;
             }
 
